@@ -21,6 +21,13 @@ namespace BuckshotAccessPatcher
         // Files to remove when restoring.
         static readonly string[] RemoveOnUnmod = { "Tolk.dll", "nvdaControllerClient64.dll", "SAAPI64.dll",
                                                    "prism_gdextension.dll", "prism.gdextension", "override.cfg", "prism.dll" };
+        const string GameExe = "Buckshot Roulette.exe";
+        // The clean original exe, kept beside the patched one.
+        const string BackupName = "Buckshot Roulette.exe.bak";
+
+        const uint EVENT_OBJECT_NAMECHANGE = 0x800C;
+        [DllImport("user32.dll")]
+        static extern void NotifyWinEvent(uint eventId, IntPtr hwnd, int idObject, int idChild);
 
         /// <summary>
         /// Assigned in BuildUi, which the constructor calls before anything reads them.
