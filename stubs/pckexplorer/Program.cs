@@ -49,12 +49,12 @@ static class PckExplorer
         return start;
     }
 
-    static void CopyRange(Stream from, long offset, long count, Stream to)
+    static void CopyRange(FileStream from, long offset, long count, Stream to)
     {
         from.Position = offset;
         var buf = new byte[1 << 20];
         for (int n; count > 0 && (n = from.Read(buf, 0, (int)Math.Min(buf.Length, count))) > 0; count -= n) to.Write(buf, 0, n);
-        if (count > 0) throw new Exception("unexpected end of " + ((FileStream)from).Name);
+        if (count > 0) throw new Exception("unexpected end of " + from.Name);
     }
 
     static void Split(string exe, string outExe)
